@@ -50,13 +50,13 @@ internal partial class Module1
     /// must be decoded before use. nativeBufferCapacity counts eight-byte slots.
     /// </summary>
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* nativeBufferPosition;
+    internal static unsafe void** nativeBufferPosition;
 
     [FixedAddressValueType]
     internal static ulong nativeBufferCapacity;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* nativeBufferStart;
+    internal static unsafe void** nativeBufferStart;
 
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [SuppressUnmanagedCodeSecurity]
@@ -70,12 +70,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static unsafe extern void* EncodePointer(void* p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int CopyWideString(char* p0, ulong p1, char* p2, ulong p3);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void* InvokeNative(void* p0, int p1, void* p2, void* p3, int p4);
@@ -88,7 +88,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void DestroyNative(dce* p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int CheckNativeObject(db5* p0);
@@ -97,27 +97,27 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void FreeNativeSized(void* p0, ulong p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void CopyNative(dft* p0, dft* p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern char* TransformWideString(char* p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int CompareWideStrings(char* p0, char* p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void ReportInvalidParameter(char* p0, char* p1, char* p2, uint p3, ulong p4);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern uint QueryNative(db7* p0, char* p1, uint p2);
@@ -134,7 +134,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void ReleaseNativeSized(void* p0, ulong p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void DestroyNative(dft* p0);
@@ -152,7 +152,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void* AllocateNative(ulong p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int CompareNative(db4* p0, char* p1, int p2);
@@ -165,7 +165,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int FormatNative(dgd* p0, char* p1, ulong p2);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern db7* OpenNative(char* p0);
@@ -174,12 +174,12 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern ushort GetNativeWord();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int SetNativeOption(uint p0, ulong p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int GetNativeSize(void* p0, ulong* p1);
@@ -200,27 +200,27 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int FormatNative(dgs* p0, char* p1, ulong p2);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int GetNativeStatus();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int InvokeNativeCallback(void* p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void SetNativeValue(void* p0, int p1);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int InvokeNative(void* p0, void* p1, int p2, void* p3);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int InvokeNative(void* p0, void* p1);
@@ -281,6 +281,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void DestroyNative(dd9* p0);
 
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void DestroyNative(dea* p0);
@@ -309,17 +310,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void* GetNativeContext();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ShutdownNative();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SetNativeCode(uint p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ResetNative();
@@ -328,22 +329,22 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void PrepareNative();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern int QueryNativeSlot(NativeSlot16* p0);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void** GetNativeTable();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void FlushNative();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static unsafe extern void** GetNativeTableAlt();
@@ -1531,7 +1532,7 @@ internal partial class Module1
     internal static bool IsInitialized()
     {
         int initialized;
-        if (Module1.u() == null) {
+        if (Module1.GetHandleSlotValue() == null) {
             initialized = 0;
         } else {
             initialized = 1;
@@ -1544,7 +1545,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterInitScope()
     {
-        // When u() returns null, a fresh object is stored and the depth restarts at 0 before being
+        // When GetHandleSlotValue() returns null, a fresh object is stored and the depth restarts at 0 before being
         // raised to 1. Without the reset, a stale depth would carry over into the new scope.
         if (!Module1.IsInitialized()) {
             Module1.SetHandleSlotValue(new object());
@@ -1599,7 +1600,7 @@ internal partial class Module1
             var buffer = Marshal.AllocHGlobal(256);
             // The address is kept encoded with EncodePointer. Readers must pass it through
             // DecodePointer before dereferencing it.
-            Module1.y9 = (delegate*<void>*)Module1.EncodePointer(buffer.ToPointer());
+            Module1.y9 = (void**)Module1.EncodePointer(buffer.ToPointer());
             Module1.ze = Module1.y9;
             Module1.zc = 32ul;
             result = 1;
@@ -1617,7 +1618,7 @@ internal partial class Module1
             var buffer = Marshal.AllocHGlobal(256);
             // Start and position begin equal. nativeBufferCapacity counts slots, not bytes: 32
             // slots × 8 bytes = 256.
-            Module1.nativeBufferStart = (delegate*<void>*)Module1.EncodePointer(buffer.ToPointer());
+            Module1.nativeBufferStart = (void**)Module1.EncodePointer(buffer.ToPointer());
             Module1.nativeBufferPosition = Module1.nativeBufferStart;
             Module1.nativeBufferCapacity = 32ul;
         }

@@ -1,0 +1,203 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using CloudStorageService;
+
+internal partial class Module1
+{
+    /// <summary>
+    /// zq is the unload state that IsPendingUnload reads. yj enables unloading; yl, yr and yo
+    /// record the default-domain setup, and zm whether the native part is started. ym counts
+    /// the loads. y9 and ze hold the process exit list, encoded like nativeBufferStart, and zc
+    /// counts its slots.
+    /// </summary>
+    [FixedAddressValueType]
+    internal static uint zq;
+
+    [FixedAddressValueType]
+    internal static bool yj;
+
+    [FixedAddressValueType]
+    internal static bool yl;
+
+    [FixedAddressValueType]
+    internal static bool yo;
+
+    [FixedAddressValueType]
+    internal static bool yr;
+
+    [FixedAddressValueType]
+    internal static int ym;
+
+    [FixedAddressValueType]
+    internal static dhq zm;
+
+    [FixedAddressValueType]
+    internal static unsafe void** y9;
+
+    [FixedAddressValueType]
+    internal static unsafe void** ze;
+
+    [FixedAddressValueType]
+    internal static ulong zc;
+
+    /// <summary>
+    /// The module initializer, so the first use of Module1 loads the module. The key is a string
+    /// slot for the message of the load step being run.
+    /// </summary>
+    [SecuritySafeCritical]
+    static unsafe Module1()
+    {
+        NativeKey8 key;
+        Module1.AllocUnloadHandle(&key);
+        try {
+            Module1.LoadModuleSafely(&key);
+        } finally {
+            Module1.FreeUnloadHandle(&key);
+        }
+    }
+
+    [SecurityCritical]
+    internal static unsafe void d(NativeKey8* key)
+    {
+        Module1.InitializeDefaultAppDomain(key);
+        Module1.InitializeNativeBufferAlt();
+        Module1.isLoaded = true;
+        Module1.unloadRegistered = 1;
+        Module1.yj = true;
+        Module1.RegisterUnloadEvents(key);
+    }
+
+    [SecurityCritical]
+    internal static void af()
+    {
+        Module1.InitializeNativeBuffer256();
+        Module1.yl = true;
+        Module1.yr = true;
+        Module1.yo = true;
+        Module1.zm = dhq.Started;
+    }
+
+    /// <summary>
+    /// Whether the module has per-process state.
+    /// </summary>
+    internal static bool ai()
+    {
+        return true;
+    }
+
+    /// <summary>
+    /// Whether the module has a native part to start.
+    /// </summary>
+    internal static bool aj()
+    {
+        return true;
+    }
+
+    /// <summary>
+    /// Releases the app-domain exit list and leaves the init scope that InitializeNativeBufferAlt
+    /// entered when it allocated the list.
+    /// </summary>
+    [SecurityCritical]
+    internal static unsafe void k()
+    {
+        Module1.ReleaseExitList(ref Module1.nativeBufferStart, ref Module1.nativeBufferPosition, ref Module1.nativeBufferCapacity);
+    }
+
+    /// <summary>
+    /// The same as k for the process exit list of InitializeNativeBuffer256.
+    /// </summary>
+    [SecurityCritical]
+    internal static unsafe void n()
+    {
+        Module1.ReleaseExitList(ref Module1.y9, ref Module1.ze, ref Module1.zc);
+    }
+
+    /// <summary>
+    /// Frees an exit list allocated by InitializeNativeBuffer256 or InitializeNativeBufferAlt,
+    /// clears its fields and leaves the init scope entered with it. With no list there is nothing
+    /// to release.
+    /// </summary>
+    [SecurityCritical]
+    private static unsafe void ReleaseExitList(ref void** start, ref void** position, ref ulong capacity)
+    {
+        if (start != null) {
+            Marshal.FreeHGlobal(new IntPtr(Module1.DecodePointer(start)));
+            start = null;
+            position = null;
+            capacity = 0ul;
+            Module1.ExitInitScopeChecked();
+        }
+    }
+
+    /// <summary>
+    /// The last domain that loaded the module is gone.
+    /// </summary>
+    [SecurityCritical]
+    internal static unsafe void w()
+    {
+        Module1.OnUnloadCleanup(null);
+    }
+
+    [SecurityCritical]
+    internal static unsafe void a(object value)
+    {
+        if (Module1.handleSlot == null) {
+            Module1.handleSlot = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+        } else {
+            var gcHandle = GCHandle.FromIntPtr(new IntPtr(Module1.handleSlot));
+            gcHandle.Target = value;
+        }
+    }
+
+    [SecurityCritical]
+    internal static unsafe void t()
+    {
+        var gcHandle = GCHandle.FromIntPtr(new IntPtr(Module1.handleSlot));
+        gcHandle.Free();
+        Module1.handleSlot = null;
+    }
+
+    /// <summary>
+    /// Tells the native owner what failed: its first eight bytes are a string slot.
+    /// </summary>
+    internal static unsafe void a(dcp* owner, Exception exception)
+    {
+        Module1.SetStringHandle((NativeHeader8*)owner, exception.Message);
+    }
+
+    internal static unsafe void a(deo* owner, Exception exception)
+    {
+        Module1.SetStringHandle((NativeHeader8*)owner, exception.Message);
+    }
+
+    /// <summary>
+    /// Leaves the picked entry in the context's string slot as one record:
+    /// creatorId;authId;nickName;path;flag.
+    /// </summary>
+    internal static unsafe void a(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, dcm* context)
+    {
+        Module1.SetStringHandle((NativeHeader8*)context, Module1.PickedEntryRecord(creatorId, authId, nickName, entry, flag));
+    }
+
+    internal static unsafe void a(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, deg* context)
+    {
+        Module1.SetStringHandle((NativeHeader8*)context, Module1.PickedEntryRecord(creatorId, authId, nickName, entry, flag));
+    }
+
+    internal static string PickedEntryRecord(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag)
+    {
+        return string.Join(";", creatorId, authId, nickName, entry.Path, flag);
+    }
+
+    /// <summary>
+    /// The native host's own handler of a picker request.
+    /// </summary>
+    [DllImport("CloudPickerNative", EntryPoint = "HandlePickerRequest", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe extern bool a(dcp* owner, df7* source, df7* destination, char* text, db5* entry, char* firstText, char* secondText, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3, [MarshalAs(UnmanagedType.U1)] bool option4, [MarshalAs(UnmanagedType.U1)] bool option5,
+    [MarshalAs(UnmanagedType.U1)] bool option6, [MarshalAs(UnmanagedType.U1)] bool option7, int mode, char* extraText1, char* extraText2);
+}
