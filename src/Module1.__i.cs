@@ -1545,8 +1545,9 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterInitScope()
     {
-        // When GetHandleSlotValue() returns null, a fresh object is stored and the depth restarts at 0 before being
-        // raised to 1. Without the reset, a stale depth would carry over into the new scope.
+        // When GetHandleSlotValue() returns null, a fresh object is stored and the depth restarts
+        // at 0 before being raised to 1. Without the reset, a stale depth would carry over into the
+        // new scope.
         if (!Module1.IsInitialized()) {
             Module1.SetHandleSlotValue(new object());
             Module1.initDepth = 0;
