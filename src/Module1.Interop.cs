@@ -661,9 +661,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Exceptions must not cross back into the native caller. Any failure goes to a(owner,
-    /// exception) and is reported as false, the same answer as a refused link. A null link is
-    /// passed on as a null string.
+    /// Exceptions must not cross back into the native caller. Any failure goes to
+    /// ReportException(owner, exception) and is reported as false, the same answer as a refused
+    /// link. A null link is passed on as a null string.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool TryCheckSharedLinkAllowed(dcp* owner, char* link)
@@ -678,7 +678,7 @@ internal partial class Module1
 
             return CloudStoragePicker.PickerManager.Instance.EDPCheckSharedLinkAllowed(linkText);
         } catch (Exception exception) {
-            Module1.a(owner, exception);
+            Module1.ReportException(owner, exception);
             return false;
         }
     }
@@ -689,7 +689,7 @@ internal partial class Module1
     {
         // source and destination are reinterpreted as df7* with no conversion; every other
         // argument passes through unchanged.
-        return Module1.a(owner, (df7*)source, (df7*)destination, text, entry, firstText, secondText, option1, option2, option3, option4, option5, option6, option7, mode, extraText1, extraText2);
+        return Module1.HandlePickerRequest(owner, (df7*)source, (df7*)destination, text, entry, firstText, secondText, option1, option2, option3, option4, option5, option6, option7, mode, extraText1, extraText2);
     }
 
     /// <summary>
@@ -1074,7 +1074,7 @@ internal partial class Module1
     internal static unsafe void ReportPickedEntry(CloudStoragePicker.Picker picker, CloudStorageService.ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, dcm* context)
     {
         // picker is dereferenced for its creator id, auth id and nickname, so it must not be null.
-        Module1.a(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, context);
+        Module1.StorePickedEntry(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, context);
     }
 
     internal static unsafe void IgnoreNativeCallback(void* first, void* second, dgz context)
@@ -1147,14 +1147,14 @@ internal partial class Module1
 
             return CloudStoragePicker.PickerManager.Instance.EDPCheckSharedLinkAllowed(linkText);
         } catch (Exception exception) {
-            Module1.a(owner, exception);
+            Module1.ReportException(owner, exception);
             return false;
         }
     }
 
     /// <summary>
     /// Same handling as the shared-link check. A null folder is passed on as null, and any
-    /// exception goes to a(owner, exception) and reads as not managed.
+    /// exception goes to ReportException(owner, exception) and reads as not managed.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool TryCheckCloudFolderManaged(deo* owner, char* folder)
@@ -1169,7 +1169,7 @@ internal partial class Module1
 
             return CloudStoragePicker.PickerManager.Instance.EDPCheckCloudFolderIsManaged(folderText);
         } catch (Exception exception) {
-            Module1.a(owner, exception);
+            Module1.ReportException(owner, exception);
             return false;
         }
     }
@@ -1233,7 +1233,7 @@ internal partial class Module1
 
     internal static unsafe void ReportPickedEntry(CloudStoragePicker.Picker picker, CloudStorageService.ICloudEntry entry, [MarshalAs(UnmanagedType.U1)] bool flag, deg* context)
     {
-        Module1.a(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, context);
+        Module1.StorePickedEntry(picker.PickerCreatorId, picker.PickerAuthId, picker.AuthNickName, entry, flag, context);
     }
 
     /// <summary>
@@ -1257,16 +1257,16 @@ internal partial class Module1
 
     internal static void RegisterUnloadHandler(EventHandler handler)
     {
-        dhp.b.a(handler);
+        ModuleUninitializer.Instance.AddHandler(handler);
     }
 
     /// <summary>
-    /// Values 0 and 1 of zq count as not pending; every other value counts as pending.
+    /// Values 0 and 1 of unloadState count as not pending; every other value counts as pending.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsPendingUnload()
     {
-        var state = Module1.zq;
+        var state = Module1.unloadState;
         if ((state == 0U) || (state == 1U)) {
             return false;
         }
@@ -1286,7 +1286,7 @@ internal partial class Module1
     internal static bool ShouldUnloadNow()
     {
         int shouldUnload;
-        if ((Module1.aj() && !Module1.yl) || (Module1.ai() && ((!Module1.yr) && Module1.zm == 0))) {
+        if ((Module1.HasNativePart() && !Module1.nativeInitialized) || (Module1.HasPerProcessState() && ((!Module1.perProcessInitialized) && Module1.nativeStartupState == 0))) {
             shouldUnload = 1;
         } else {
             shouldUnload = 0;
@@ -1298,7 +1298,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsUnloadEnabled()
     {
-        return Module1.yj;
+        return Module1.unloadEnabled;
     }
 
     internal static void ResetUnloadRegistered()
@@ -1339,10 +1339,10 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe void InitializeDefaultAppDomain(NativeKey8* key)
     {
-        // The message is stored before af runs, so a failure inside af is reported with this text
-        // by whoever reads the handle.
+        // The message is stored before InitializeNativeAndPerProcess runs, so a failure inside it
+        // is reported with this text by whoever reads the handle.
         Module1.SetStringHandle((NativeHeader8*)key, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        Module1.af();
+        Module1.InitializeNativeAndPerProcess();
     }
 
     [DebuggerStepThrough]
@@ -1358,25 +1358,26 @@ internal partial class Module1
     [SecurityCritical]
     internal static void RunUnloadCleanup()
     {
-        Module1.k();
+        Module1.ReleaseAppDomainExitList();
     }
 
     /// <summary>
-    /// yo gates ShutdownNative, so repeated calls shut native code down at most once until yo is
-    /// set again. zm is reset at the same time. The method always returns 0.
+    /// nativeShutdownPending gates ShutdownNative, so repeated calls shut native code down at most
+    /// once until nativeShutdownPending is set again. nativeStartupState is reset at the same time.
+    /// The method always returns 0.
     /// </summary>
     [SecurityCritical]
     internal static unsafe int OnUnloadCleanup(void* context)
     {
-        Module1.n();
-        Module1.yl = false;
-        if (Module1.yo) {
+        Module1.ReleaseProcessExitList();
+        Module1.nativeInitialized = false;
+        if (Module1.nativeShutdownPending) {
             Module1.ShutdownNative();
-            Module1.zm = default(dhq);
-            Module1.yo = false;
+            Module1.nativeStartupState = default(NativeStartupState);
+            Module1.nativeShutdownPending = false;
         }
 
-        Module1.yr = false;
+        Module1.perProcessInitialized = false;
         return 0;
     }
 
@@ -1394,12 +1395,13 @@ internal partial class Module1
         // twice.
         if ((Module1.unloadRegistered != 0) && (Interlocked.Exchange(ref Module1.unloadStarted, 1) == 0)) {
             // The count is decremented before cleanup and its result is captured once. Only the
-            // caller that brings ym to zero goes on to w. Example: ym at 1 drops to 0, so
-            // lastReference is true and w runs after cleanup.
-            bool lastReference = Interlocked.Decrement(ref Module1.ym) == 0;
+            // caller that brings loadCount to zero goes on to OnLastDomainUnloaded. Example:
+            // loadCount at 1 drops to 0, so lastReference is true and OnLastDomainUnloaded runs
+            // after cleanup.
+            bool lastReference = Interlocked.Decrement(ref Module1.loadCount) == 0;
             Module1.RunUnloadCleanup();
             if (lastReference) {
-                Module1.w();
+                Module1.OnLastDomainUnloaded();
             }
         }
     }
@@ -1412,10 +1414,10 @@ internal partial class Module1
         // This does the same decrement and cleanup as OnUnloadEvent but without the unloadStarted
         // guard. It is reached from the catch in LoadModuleSafely, after a failed load.
         try {
-            bool lastReference = Interlocked.Decrement(ref Module1.ym) == 0;
+            bool lastReference = Interlocked.Decrement(ref Module1.loadCount) == 0;
             Module1.RunUnloadCleanup();
             if (lastReference) {
-                Module1.w();
+                Module1.OnLastDomainUnloaded();
             }
         } catch (Exception nested) {
             // An exception raised during cleanup is wrapped together with the load failure, so the
@@ -1447,24 +1449,24 @@ internal partial class Module1
         var incremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try {
-            // The message is stored before d runs so the catch has text to report. Any later step
-            // that stores its own text in the same handle replaces it, and whatever text is
-            // present when the failure happens is the one thrown.
+            // The message is stored before LoadModule runs so the catch has text to report. Any
+            // later step that stores its own text in the same handle replaces it, and whatever
+            // text is present when the failure happens is the one thrown.
             Module1.SetStringHandle((NativeHeader8*)key, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in the finally of an empty try inside a constrained region. A
-            // thread abort therefore cannot land between raising ym and setting incremented, and
-            // the catch knows exactly whether ym has to be undone.
+            // thread abort therefore cannot land between raising loadCount and setting
+            // incremented, and the catch knows exactly whether loadCount has to be undone.
             try {
             } finally {
-                Interlocked.Increment(ref Module1.ym);
+                Interlocked.Increment(ref Module1.loadCount);
                 incremented = true;
             }
 
-            Module1.d(key);
+            Module1.LoadModule(key);
         } catch (Exception exception) {
-            // HandleUnloadException decrements ym, so it may only run when this call's increment
-            // actually happened.
+            // HandleUnloadException decrements loadCount, so it may only run when this call's
+            // increment actually happened.
             if (incremented) {
                 Module1.HandleUnloadException(key, exception);
             }
@@ -1523,7 +1525,7 @@ internal partial class Module1
     internal static unsafe void SetHandleSlotValue(object value)
     {
         Module1.handleSlot = null;
-        Module1.a(value);
+        Module1.StoreInHandleSlot(value);
     }
 
     [SecurityCritical]
@@ -1560,12 +1562,12 @@ internal partial class Module1
     [SecurityCritical]
     internal static void ExitInitScope()
     {
-        // Entries and exits must pair. Two EnterInitScope calls leave the depth at 2, and t runs
-        // only on the second ExitInitScope, when the depth reaches 0.
+        // Entries and exits must pair. Two EnterInitScope calls leave the depth at 2, and
+        // FreeHandleSlot runs only on the second ExitInitScope, when the depth reaches 0.
         var depth = Module1.initDepth - 1;
         Module1.initDepth = depth;
         if (depth == 0) {
-            Module1.t();
+            Module1.FreeHandleSlot();
         }
     }
 
@@ -1597,13 +1599,14 @@ internal partial class Module1
         // only when initialization is reported, and result stays 0 otherwise.
         if (Module1.TryEnterInitScope() == expected) {
             // 256 bytes hold 32 eight-byte function-pointer slots, which matches the 32 stored in
-            // zc. Both y9 and ze receive the same encoded start address.
+            // processExitListCapacity. Both processExitListStart and processExitListPosition
+            // receive the same encoded start address.
             var buffer = Marshal.AllocHGlobal(256);
             // The address is kept encoded with EncodePointer. Readers must pass it through
             // DecodePointer before dereferencing it.
-            Module1.y9 = (void**)Module1.EncodePointer(buffer.ToPointer());
-            Module1.ze = Module1.y9;
-            Module1.zc = 32ul;
+            Module1.processExitListStart = (void**)Module1.EncodePointer(buffer.ToPointer());
+            Module1.processExitListPosition = Module1.processExitListStart;
+            Module1.processExitListCapacity = 32ul;
             result = 1;
         }
 
@@ -1630,13 +1633,13 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetModuleHandleOfCaller()
     {
-        return typeof(dh3).Module.ModuleHandle;
+        return typeof(ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>
-    /// The token is read as a method token in the module that defines dh3 and resolved to that
-    /// method's entry address. Only the low 32 bits of the pointer value are used, so the token
-    /// must come from that same module.
+    /// The token is read as a method token in the module that defines ThisModule and resolved to
+    /// that method's entry address. Only the low 32 bits of the pointer value are used, so the
+    /// token must come from that same module.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]

@@ -7,40 +7,38 @@ using CloudStorageService;
 internal partial class Module1
 {
     /// <summary>
-    /// zq is the unload state that IsPendingUnload reads. yj enables unloading; yl, yr and yo
-    /// record the default-domain setup, and zm whether the native part is started. ym counts
-    /// the loads. y9 and ze hold the process exit list, encoded like nativeBufferStart, and zc
-    /// counts its slots.
+    /// unloadState is what IsPendingUnload reads. The process exit list is encoded like
+    /// nativeBufferStart, and processExitListCapacity counts its slots.
     /// </summary>
     [FixedAddressValueType]
-    internal static uint zq;
+    internal static uint unloadState;
 
     [FixedAddressValueType]
-    internal static bool yj;
+    internal static bool unloadEnabled;
 
     [FixedAddressValueType]
-    internal static bool yl;
+    internal static bool nativeInitialized;
 
     [FixedAddressValueType]
-    internal static bool yo;
+    internal static bool nativeShutdownPending;
 
     [FixedAddressValueType]
-    internal static bool yr;
+    internal static bool perProcessInitialized;
 
     [FixedAddressValueType]
-    internal static int ym;
+    internal static int loadCount;
 
     [FixedAddressValueType]
-    internal static dhq zm;
+    internal static NativeStartupState nativeStartupState;
 
     [FixedAddressValueType]
-    internal static unsafe void** y9;
+    internal static unsafe void** processExitListStart;
 
     [FixedAddressValueType]
-    internal static unsafe void** ze;
+    internal static unsafe void** processExitListPosition;
 
     [FixedAddressValueType]
-    internal static ulong zc;
+    internal static ulong processExitListCapacity;
 
     /// <summary>
     /// The module initializer, so the first use of Module1 loads the module. The key is a string
@@ -59,30 +57,30 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void d(NativeKey8* key)
+    internal static unsafe void LoadModule(NativeKey8* key)
     {
         Module1.InitializeDefaultAppDomain(key);
         Module1.InitializeNativeBufferAlt();
         Module1.isLoaded = true;
         Module1.unloadRegistered = 1;
-        Module1.yj = true;
+        Module1.unloadEnabled = true;
         Module1.RegisterUnloadEvents(key);
     }
 
     [SecurityCritical]
-    internal static void af()
+    internal static void InitializeNativeAndPerProcess()
     {
         Module1.InitializeNativeBuffer256();
-        Module1.yl = true;
-        Module1.yr = true;
-        Module1.yo = true;
-        Module1.zm = dhq.Started;
+        Module1.nativeInitialized = true;
+        Module1.perProcessInitialized = true;
+        Module1.nativeShutdownPending = true;
+        Module1.nativeStartupState = NativeStartupState.Started;
     }
 
     /// <summary>
     /// Whether the module has per-process state.
     /// </summary>
-    internal static bool ai()
+    internal static bool HasPerProcessState()
     {
         return true;
     }
@@ -90,7 +88,7 @@ internal partial class Module1
     /// <summary>
     /// Whether the module has a native part to start.
     /// </summary>
-    internal static bool aj()
+    internal static bool HasNativePart()
     {
         return true;
     }
@@ -100,18 +98,18 @@ internal partial class Module1
     /// entered when it allocated the list.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe void k()
+    internal static unsafe void ReleaseAppDomainExitList()
     {
         Module1.ReleaseExitList(ref Module1.nativeBufferStart, ref Module1.nativeBufferPosition, ref Module1.nativeBufferCapacity);
     }
 
     /// <summary>
-    /// The same as k for the process exit list of InitializeNativeBuffer256.
+    /// The same as ReleaseAppDomainExitList for the process exit list of InitializeNativeBuffer256.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe void n()
+    internal static unsafe void ReleaseProcessExitList()
     {
-        Module1.ReleaseExitList(ref Module1.y9, ref Module1.ze, ref Module1.zc);
+        Module1.ReleaseExitList(ref Module1.processExitListStart, ref Module1.processExitListPosition, ref Module1.processExitListCapacity);
     }
 
     /// <summary>
@@ -135,13 +133,13 @@ internal partial class Module1
     /// The last domain that loaded the module is gone.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe void w()
+    internal static unsafe void OnLastDomainUnloaded()
     {
         Module1.OnUnloadCleanup(null);
     }
 
     [SecurityCritical]
-    internal static unsafe void a(object value)
+    internal static unsafe void StoreInHandleSlot(object value)
     {
         if (Module1.handleSlot == null) {
             Module1.handleSlot = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
@@ -152,7 +150,7 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void t()
+    internal static unsafe void FreeHandleSlot()
     {
         var gcHandle = GCHandle.FromIntPtr(new IntPtr(Module1.handleSlot));
         gcHandle.Free();
@@ -162,12 +160,12 @@ internal partial class Module1
     /// <summary>
     /// Tells the native owner what failed: its first eight bytes are a string slot.
     /// </summary>
-    internal static unsafe void a(dcp* owner, Exception exception)
+    internal static unsafe void ReportException(dcp* owner, Exception exception)
     {
         Module1.SetStringHandle((NativeHeader8*)owner, exception.Message);
     }
 
-    internal static unsafe void a(deo* owner, Exception exception)
+    internal static unsafe void ReportException(deo* owner, Exception exception)
     {
         Module1.SetStringHandle((NativeHeader8*)owner, exception.Message);
     }
@@ -176,12 +174,12 @@ internal partial class Module1
     /// Leaves the picked entry in the context's string slot as one record:
     /// creatorId;authId;nickName;path;flag.
     /// </summary>
-    internal static unsafe void a(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, dcm* context)
+    internal static unsafe void StorePickedEntry(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, dcm* context)
     {
         Module1.SetStringHandle((NativeHeader8*)context, Module1.PickedEntryRecord(creatorId, authId, nickName, entry, flag));
     }
 
-    internal static unsafe void a(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, deg* context)
+    internal static unsafe void StorePickedEntry(int creatorId, string authId, string nickName, ICloudEntry entry, bool flag, deg* context)
     {
         Module1.SetStringHandle((NativeHeader8*)context, Module1.PickedEntryRecord(creatorId, authId, nickName, entry, flag));
     }
@@ -194,10 +192,10 @@ internal partial class Module1
     /// <summary>
     /// The native host's own handler of a picker request.
     /// </summary>
-    [DllImport("CloudPickerNative", EntryPoint = "HandlePickerRequest", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("CloudPickerNative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe extern bool a(dcp* owner, df7* source, df7* destination, char* text, db5* entry, char* firstText, char* secondText, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3, [MarshalAs(UnmanagedType.U1)] bool option4, [MarshalAs(UnmanagedType.U1)] bool option5,
+    internal static unsafe extern bool HandlePickerRequest(dcp* owner, df7* source, df7* destination, char* text, db5* entry, char* firstText, char* secondText, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3, [MarshalAs(UnmanagedType.U1)] bool option4, [MarshalAs(UnmanagedType.U1)] bool option5,
     [MarshalAs(UnmanagedType.U1)] bool option6, [MarshalAs(UnmanagedType.U1)] bool option7, int mode, char* extraText1, char* extraText2);
 }

@@ -74,7 +74,7 @@ internal class dbs { }
 internal class ddk { }
 
 // Whether the native part of the module is started.
-internal enum dhq
+internal enum NativeStartupState
 {
     NotStarted = 0,
     Started = 1,

@@ -38,7 +38,7 @@ namespace zs
     /// <summary>
     /// Marks this module: its Module is the one whose method tokens Module1 resolves.
     /// </summary>
-    internal class dh3
+    internal class ThisModule
     {
     }
 
@@ -46,19 +46,19 @@ namespace zs
     /// The module uninitializer. It listens once to the domain's unload and the process's exit;
     /// when either comes, it runs the added handlers, the last added first. Each runs once.
     /// </summary>
-    internal sealed class dhp
+    internal sealed class ModuleUninitializer
     {
-        internal static readonly dhp b = new dhp();
+        internal static readonly ModuleUninitializer Instance = new ModuleUninitializer();
 
         private readonly Stack<EventHandler> handlers = new Stack<EventHandler>();
 
-        private dhp()
+        private ModuleUninitializer()
         {
             AppDomain.CurrentDomain.DomainUnload += this.RunHandlers;
             AppDomain.CurrentDomain.ProcessExit += this.RunHandlers;
         }
 
-        internal void a(EventHandler handler)
+        internal void AddHandler(EventHandler handler)
         {
             lock (this.handlers) {
                 this.handlers.Push(handler);

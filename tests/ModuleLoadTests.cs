@@ -10,9 +10,9 @@ public unsafe class ModuleLoadTests
     public void FirstUseLoadsTheModule()
     {
         Assert.True(Module1.isLoaded);
-        Assert.Equal(1, Module1.ym);
+        Assert.Equal(1, Module1.loadCount);
         Assert.Equal(1, Module1.unloadRegistered);
-        Assert.True(Module1.nativeBufferStart != null && Module1.y9 != null);
+        Assert.True(Module1.nativeBufferStart != null && Module1.processExitListStart != null);
         Assert.Equal(2, Module1.initDepth);
         Assert.False(Module1.ShouldUnloadNow());
         Assert.True(Module1.IsUnloadEnabled());
@@ -38,14 +38,14 @@ public unsafe class ModuleLoadTests
         var pointer = Module1.ResolveFunctionPointer((delegate*<void*>)method.MetadataToken);
         Assert.Equal(method.MethodHandle.GetFunctionPointer(), (IntPtr)pointer);
 
-        var state = Module1.zq;
+        var state = Module1.unloadState;
         try {
-            Module1.zq = 1;
+            Module1.unloadState = 1;
             Assert.False(Module1.IsPendingUnload());
-            Module1.zq = 2;
+            Module1.unloadState = 2;
             Assert.True(Module1.IsPendingUnload());
         } finally {
-            Module1.zq = state;
+            Module1.unloadState = state;
         }
     }
 
@@ -77,7 +77,7 @@ public unsafe class ModuleLoadTests
 
     private static string UnloadState()
     {
-        return string.Join(",", Module1.nativeBufferStart == null, Module1.y9 == null, Module1.initDepth, Module1.handleSlot == null, Module1.yo, Module1.zm, Module1.ShouldUnloadNow(), Module1.ym);
+        return string.Join(",", Module1.nativeBufferStart == null, Module1.processExitListStart == null, Module1.initDepth, Module1.handleSlot == null, Module1.nativeShutdownPending, Module1.nativeStartupState, Module1.ShouldUnloadNow(), Module1.loadCount);
     }
 
     // Leaves the two scopes of the load, then nests two of its own.
