@@ -429,8 +429,7 @@ internal partial class Module1
             return IntPtr.Zero;
         }
 
-        var result = new IntPtr(pointer);
-        return result;
+        return new IntPtr(pointer);
     }
 
     [SecuritySafeCritical]
@@ -474,9 +473,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe dct* SetPickerCreatorHandle(dct* target, dct* source)
     {
-        IntPtr pointer;
         var creator = Module1.GetPickerCreatorHandle(source);
-        pointer = new IntPtr(*(long*)target);
+        var pointer = new IntPtr(*(long*)target);
         var gcHandle = (GCHandle)pointer;
         gcHandle.Target = creator;
         return target;
@@ -517,9 +515,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe dcr* SetPickerHandleFromHandle(dcr* target, dcr* source)
     {
-        IntPtr pointer;
         var picker = Module1.GetPickerHandle(source);
-        pointer = new IntPtr(*(long*)target);
+        var pointer = new IntPtr(*(long*)target);
         var gcHandle = (GCHandle)pointer;
         gcHandle.Target = picker;
         return target;
@@ -571,11 +568,10 @@ internal partial class Module1
     internal static unsafe dcs* CopyHandleDcs(dcs* target, dcs* source)
     {
         var sourcePointer = new IntPtr(*(long*)source);
-        IntPtr copyPointer;
         var sourceHandle = (GCHandle)sourcePointer;
         // The new handle targets the object itself, not the source handle, so freeing source later
         // leaves the copy's target reachable.
-        copyPointer = (IntPtr)GCHandle.Alloc(sourceHandle.Target);
+        var copyPointer = (IntPtr)GCHandle.Alloc(sourceHandle.Target);
         *(long*)target = (long)copyPointer.ToPointer();
         return target;
     }
@@ -603,11 +599,9 @@ internal partial class Module1
             return null;
         }
 
-        var separators = new char[1];
-        separators[0] = ';';
         // The separator array holds only ';', so commas and other characters stay inside the
         // pieces.
-        return new string(text).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+        return new string(text).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     [DebuggerStepThrough]
@@ -1083,7 +1077,7 @@ internal partial class Module1
 
     internal static unsafe void* GetNullContext(deo* owner, void* context)
     {
-        return (void*)0L;
+        return null;
     }
 
     internal static unsafe nint GetValidatedPointer(deo* owner, db5* pointer)
@@ -1092,8 +1086,7 @@ internal partial class Module1
             return IntPtr.Zero;
         }
 
-        var result = new IntPtr(pointer);
-        return result;
+        return new IntPtr(pointer);
     }
 
     [SecuritySafeCritical]
@@ -1129,9 +1122,7 @@ internal partial class Module1
             return null;
         }
 
-        var separators = new char[1];
-        separators[0] = ';';
-        return new string(text).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+        return new string(text).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1277,7 +1268,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe int KeepAliveCheck(void* context)
     {
-        GC.KeepAlive((object)int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -1285,14 +1276,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldUnloadNow()
     {
-        int shouldUnload;
-        if ((Module1.HasNativePart() && !Module1.nativeInitialized) || (Module1.HasPerProcessState() && ((!Module1.perProcessInitialized) && Module1.nativeStartupState == 0))) {
-            shouldUnload = 1;
-        } else {
-            shouldUnload = 0;
-        }
-
-        return shouldUnload != 0;
+        return (Module1.HasNativePart() && !Module1.nativeInitialized)
+            || (Module1.HasPerProcessState() && !Module1.perProcessInitialized && Module1.nativeStartupState == NativeStartupState.NotStarted);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1373,7 +1358,7 @@ internal partial class Module1
         Module1.nativeInitialized = false;
         if (Module1.nativeShutdownPending) {
             Module1.ShutdownNative();
-            Module1.nativeStartupState = default(NativeStartupState);
+            Module1.nativeStartupState = NativeStartupState.NotStarted;
             Module1.nativeShutdownPending = false;
         }
 
@@ -1533,14 +1518,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitialized()
     {
-        int initialized;
-        if (Module1.GetHandleSlotValue() == null) {
-            initialized = 0;
-        } else {
-            initialized = 1;
-        }
-
-        return initialized != 0;
+        return Module1.GetHandleSlotValue() != null;
     }
 
     [DebuggerStepThrough]
@@ -1564,9 +1542,8 @@ internal partial class Module1
     {
         // Entries and exits must pair. Two EnterInitScope calls leave the depth at 2, and
         // FreeHandleSlot runs only on the second ExitInitScope, when the depth reaches 0.
-        var depth = Module1.initDepth - 1;
-        Module1.initDepth = depth;
-        if (depth == 0) {
+        Module1.initDepth = Module1.initDepth - 1;
+        if (Module1.initDepth == 0) {
             Module1.FreeHandleSlot();
         }
     }
@@ -1593,11 +1570,10 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int InitializeNativeBuffer256()
     {
-        var expected = true;
         var result = 0;
         // TryEnterInitScope raises initDepth before anything is allocated. The buffer is allocated
         // only when initialization is reported, and result stays 0 otherwise.
-        if (Module1.TryEnterInitScope() == expected) {
+        if (Module1.TryEnterInitScope()) {
             // 256 bytes hold 32 eight-byte function-pointer slots, which matches the 32 stored in
             // processExitListCapacity. Both processExitListStart and processExitListPosition
             // receive the same encoded start address.
@@ -1617,8 +1593,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int InitializeNativeBufferAlt()
     {
-        var expected = true;
-        if (Module1.TryEnterInitScope() == expected) {
+        if (Module1.TryEnterInitScope()) {
             var buffer = Marshal.AllocHGlobal(256);
             // Start and position begin equal. nativeBufferCapacity counts slots, not bytes: 32
             // slots × 8 bytes = 256.
