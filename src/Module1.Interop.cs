@@ -442,7 +442,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeHandleDfj(NativeHeader8* handle)
+    internal static unsafe void FreeStringHandle(NativeHeader8* handle)
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
@@ -733,7 +733,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeHandleDgh(NativeToken8* handle)
+    internal static unsafe void FreeHandleNativeToken8(NativeToken8* handle)
     {
         var pointer = new IntPtr(*(long*)handle);
         var gcHandle = (GCHandle)pointer;
@@ -1343,7 +1343,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static void RunUnloadCleanup()
     {
-        Module1.ReleaseAppDomainExitList();
+        Module1.ReleaseNativeBuffer();
     }
 
     /// <summary>
@@ -1412,18 +1412,18 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe NativeKey8* AllocUnloadHandle(NativeKey8* key)
+    internal static unsafe NativeKey8* AllocLoadMessageHandle(NativeKey8* key)
     {
         // The NativeKey8 storage is used as a string handle slot. It must be released with
-        // FreeUnloadHandle.
+        // FreeLoadMessageHandle.
         Module1.AllocStringHandle((NativeHeader8*)key);
         return key;
     }
 
     [SecurityCritical]
-    internal static unsafe void FreeUnloadHandle(NativeKey8* key)
+    internal static unsafe void FreeLoadMessageHandle(NativeKey8* key)
     {
-        Module1.FreeHandleDfj((NativeHeader8*)key);
+        Module1.FreeStringHandle((NativeHeader8*)key);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -1568,7 +1568,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe int InitializeNativeBuffer256()
+    internal static unsafe int InitializeProcessExitList()
     {
         var result = 0;
         // TryEnterInitScope raises initDepth before anything is allocated. The buffer is allocated
@@ -1591,7 +1591,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe int InitializeNativeBufferAlt()
+    internal static unsafe int InitializeNativeBuffer()
     {
         if (Module1.TryEnterInitScope()) {
             var buffer = Marshal.AllocHGlobal(256);

@@ -48,11 +48,11 @@ internal partial class Module1
     static unsafe Module1()
     {
         NativeKey8 key;
-        Module1.AllocUnloadHandle(&key);
+        Module1.AllocLoadMessageHandle(&key);
         try {
             Module1.LoadModuleSafely(&key);
         } finally {
-            Module1.FreeUnloadHandle(&key);
+            Module1.FreeLoadMessageHandle(&key);
         }
     }
 
@@ -60,7 +60,7 @@ internal partial class Module1
     internal static unsafe void LoadModule(NativeKey8* key)
     {
         Module1.InitializeDefaultAppDomain(key);
-        Module1.InitializeNativeBufferAlt();
+        Module1.InitializeNativeBuffer();
         Module1.isLoaded = true;
         Module1.unloadRegistered = 1;
         Module1.unloadEnabled = true;
@@ -70,7 +70,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static void InitializeNativeAndPerProcess()
     {
-        Module1.InitializeNativeBuffer256();
+        Module1.InitializeProcessExitList();
         Module1.nativeInitialized = true;
         Module1.perProcessInitialized = true;
         Module1.nativeShutdownPending = true;
@@ -94,17 +94,17 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Releases the app-domain exit list and leaves the init scope that InitializeNativeBufferAlt
+    /// Releases the app-domain exit list and leaves the init scope that InitializeNativeBuffer
     /// entered when it allocated the list.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe void ReleaseAppDomainExitList()
+    internal static unsafe void ReleaseNativeBuffer()
     {
         Module1.ReleaseExitList(ref Module1.nativeBufferStart, ref Module1.nativeBufferPosition, ref Module1.nativeBufferCapacity);
     }
 
     /// <summary>
-    /// The same as ReleaseAppDomainExitList for the process exit list of InitializeNativeBuffer256.
+    /// The same as ReleaseNativeBuffer for the process exit list of InitializeProcessExitList.
     /// </summary>
     [SecurityCritical]
     internal static unsafe void ReleaseProcessExitList()
@@ -113,7 +113,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Frees an exit list allocated by InitializeNativeBuffer256 or InitializeNativeBufferAlt,
+    /// Frees an exit list allocated by InitializeProcessExitList or InitializeNativeBuffer,
     /// clears its fields and leaves the init scope entered with it. With no list there is nothing
     /// to release.
     /// </summary>

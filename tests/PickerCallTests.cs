@@ -24,8 +24,8 @@ public unsafe class PickerCallTests
         Assert.Equal(new ArgumentNullException("link").Message, Module1.GetStringHandle((NativeHeader8*)&linkOwner));
         Assert.False(Module1.TryCheckCloudFolderManaged(&folderOwner, null));
         Assert.Equal(new ArgumentNullException("folder").Message, Module1.GetStringHandle((NativeHeader8*)&folderOwner));
-        Module1.FreeHandleDfj((NativeHeader8*)&linkOwner);
-        Module1.FreeHandleDfj((NativeHeader8*)&folderOwner);
+        Module1.FreeStringHandle((NativeHeader8*)&linkOwner);
+        Module1.FreeStringHandle((NativeHeader8*)&folderOwner);
     }
 
     [Fact]
@@ -36,7 +36,7 @@ public unsafe class PickerCallTests
         var picker = new Picker { PickerCreatorId = 7, PickerAuthId = "auth-1", AuthNickName = "Ann" };
         Module1.ReportPickedEntry(picker, new CloudEntry(@"\Docs\a.txt"), true, &context);
         Assert.Equal(@"7;auth-1;Ann;\Docs\a.txt;True", Module1.GetStringHandle((NativeHeader8*)&context));
-        Module1.FreeHandleDfj((NativeHeader8*)&context);
+        Module1.FreeStringHandle((NativeHeader8*)&context);
     }
 
     [Fact]
